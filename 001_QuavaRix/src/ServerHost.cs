@@ -1,0 +1,58 @@
+using System;
+
+namespace QuavaRix
+{
+    // The shared engine core behind the PackRelay server DLL mods.
+    //
+    // The host DLL configures this engine through the static fields below:
+    // game identity (Game / GameDisplayName / AgentName / Version), the mods
+    // folder labels, the restart hook and the player-count callbacks.
+
+    public static class ServerHost
+    {
+        // The agent's own mod folder, skipped when detecting unmanaged mods.
+        public static string OwnModFolder = null;
+        // Label of the folder scanned for unmanaged mods — always ends in '/'.
+        public static string UnmanagedScanLabel
+        {
+            get
+            {
+                // With PackRootLabel "Mods/" and UnmanagedScanDir "\\Extra\\", the label is
+                // "Mods/Extra/". An empty dir gives "Mods/".
+                string d = (UnmanagedScanDir ?? "").Replace('\\', '/').Trim('/');
+                return d.Length == 0 ? PackRootLabel : PackRootLabel + d + "/";
+            }
+        }
+
+        // ── wrapper-configurable surface (7D2D defaults set below) ───────────
+        public static string AgentName = "QuavaRix";
+        public static string Version = "0.0.0";
+        public static string Game = "7d2d"; // API game id
+        public static string GameDisplayName = "7 Days to Die";
+        // "Mods/" etc. The prefix for top-level mod folders in pack manifests.
+        public static string PackRootLabel = "Mods/";
+        // Subfolder under PackRootLabel that is scanned for unmanaged mods; "" = the root itself.
+        public static string UnmanagedScanDir = "";
+        // Set by the host when it can restart the server after an install; null otherwise.
+        public static Action<int, string> ScheduleRestart = null;
+        // Player counts supplied by the host. Default 0 so a new game compiles.
+        public static Func<int> CurrentPlayers = delegate { return 0; };
+        public static Func<int> MaxPlayers = delegate { return 0; };
+    }
+
+    /// <summary>
+    /// Writes to Sink when one is set, otherwise to the console, with errors going to standard
+    /// error.
+    /// </summary>
+    public static class Log
+    {
+        public static ILogSink Sink;
+        /// <summary>
+        /// Sink is read once into a local, so a concurrent change cannot null it between the check
+        /// and the call.
+        /// </summary>
+        public static void Out(string message) { var d = Sink; if (d != null) d.Out(message); else Console.WriteLine(message); }
+        public static void Warning(string message) { var d = Sink; if (d != null) d.Warning(message); else Console.WriteLine(message); }
+        public static void Error(string message) { var d = Sink; if (d != null) d.Error(message); else Console.Error.WriteLine(message); }
+    }
+}
