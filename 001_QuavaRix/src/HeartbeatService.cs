@@ -261,7 +261,7 @@ namespace QuavaRix
             return s.Length <= max ? s : s.Substring(0, max);
         }
 
-        private static string JsonEscape(string s)
+        internal static string JsonEscape(string s)
         {
             // Null or empty input is returned unchanged; appending a null result adds nothing.
             if (string.IsNullOrEmpty(s)) return s;

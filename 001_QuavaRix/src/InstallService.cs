@@ -31,7 +31,7 @@ namespace QuavaRix
         // by BlobCache via hardlinks (or a copy fallback).
         private readonly BlobCache _cache;
 
-        private readonly DordaRioConfig _config;
+        private readonly PackRelayConfig _config;
         private readonly string _modsRoot;
         private readonly string _workRoot;          // ServerHost.WorkDir, or _modsRoot when none is set (holds staging and backup dirs)
         private int _running;                        // 0/1, Interlocked-CAS guarded
@@ -65,7 +65,7 @@ namespace QuavaRix
             public string FullPath;
         }
 
-        public InstallService(DordaRioConfig config, string modsRoot)
+        public InstallService(PackRelayConfig config, string modsRoot)
         {
             _config = config;
             _modsRoot = modsRoot;

@@ -225,8 +225,8 @@ namespace QuavaRix
             if (state != "in sync")
             {
                 // Reached only for auto or pinned, and only when some file is missing. A restart
-                // is considered only when Run reports a change.
-                bool changed = _installer.Run(manifest, packName, version, _config.DryRun);
+                // is considered only when Apply reports an install.
+                bool changed = _installer.Apply(manifest, packName, version, _config.DryRun) == InstallService.Outcome.Installed;
                 if (changed && _config.RestartAfterInstallSec > 0)
                 {
                     // Mods are loaded at startup, so an install only takes effect after

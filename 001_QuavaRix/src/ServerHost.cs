@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace QuavaRix
 {
@@ -38,6 +39,27 @@ namespace QuavaRix
         // Player counts supplied by the host. Default 0 so a new game compiles.
         public static Func<int> CurrentPlayers = delegate { return 0; };
         public static Func<int> MaxPlayers = delegate { return 0; };
+        // Where InstallService keeps staging, backups and the blob cache; null = the pack root.
+        public static string WorkDir = null;
+        // True when this server owns the pack root, so InstallService removes files the pack doesn't list.
+        public static bool OwnsPackRoot = false;
+        // Ends InstallService's "installed" log line (restartAfterInstallSec 0 restarts nothing).
+        public static string AfterInstallNote = "Restart the server to load the new files.";
+        // Optional heartbeat fields supplied by the host; null leaves them out.
+        public static Func<string> GameVersion = null;
+        public static Func<string> Ue4ssVersion = null;
+        public static string Platform = null;
+        // Mods the host lists in each heartbeat. Default null, so no "mods" field is sent.
+        public static Func<List<InstalledMod>> InstalledMods = delegate { return null; };
+    }
+
+    // One mod folder as the host lists it in the heartbeat.
+    public class InstalledMod
+    {
+        public string Folder;
+        public string Name;
+        public string DisplayName;
+        public string Version;
     }
 
     /// <summary>

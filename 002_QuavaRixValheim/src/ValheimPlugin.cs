@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
-using PackRelay.ServerCore;
 
 namespace QuavaRix.Valheim;
 
