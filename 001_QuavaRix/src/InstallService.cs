@@ -69,9 +69,9 @@ namespace QuavaRix
         {
             _config = config;
             _modsRoot = modsRoot;
-            // Staging and backup dirs live under _workRoot. When it falls back to modsRoot they
-            // sit inside the pack root, which is why StrayFiles and RemoveEmptyDirs skip
-            // ".dordario-" entries.
+            // Staging, backup and cache dirs live under _workRoot. When it falls back to modsRoot
+            // they sit inside the pack root (beside the quarantine folder), which is why StrayFiles
+            // and RemoveEmptyDirs skip ".packrelay-" entries.
             _workRoot = string.IsNullOrEmpty(ServerHost.WorkDir) ? modsRoot : ServerHost.WorkDir;
             BlobCache.Mode mode;
             // Case-insensitive. Null, empty or any unrecognised value selects Auto.
@@ -255,10 +255,10 @@ namespace QuavaRix
             InstallState.ReportInstalling(packName, version);
             // The staging path has no timestamp, so a retry of the same version reuses the same
             // folder after wiping it.
-            string stagingDir = Path.Combine(_workRoot, ".dordario-staging", packName + "-" + version);
+            string stagingDir = Path.Combine(_workRoot, ".packrelay-staging", packName + "-" + version);
             // Second-resolution UTC stamp: two attempts within the same second share one backup
             // folder.
-            string backupRoot = Path.Combine(_workRoot, ".dordario-backup", packName + "-" + version + "-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
+            string backupRoot = Path.Combine(_workRoot, ".packrelay-backup", packName + "-" + version + "-" + DateTime.UtcNow.ToString("yyyyMMddHHmmss"));
             try
             {
                 // Stage fresh: wipe any half-written staging from a prior failed attempt so a resumed
@@ -423,8 +423,8 @@ namespace QuavaRix
             string rootWithSep = _modsRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             foreach (string top in Directory.GetFileSystemEntries(rootWithSep))
             {
-                // Leave our own staging/backup dirs alone.
-                if (Path.GetFileName(top).StartsWith(".dordario-", StringComparison.Ordinal)) continue;
+                // Leave our own staging/backup/cache/quarantine dirs alone.
+                if (Path.GetFileName(top).StartsWith(".packrelay-", StringComparison.Ordinal)) continue;
                 // A top-level file stands for itself. Directories contribute only their files, so
                 // an empty directory is never a stray.
                 string[] found = Directory.Exists(top)
@@ -450,8 +450,8 @@ namespace QuavaRix
             foreach (string dir in Directory.GetDirectories(root))
             {
                 string name = Path.GetFileName(dir);
-                // Never touch our own staging/backup dirs, even when they are empty.
-                if (name.StartsWith(".dordario-", StringComparison.Ordinal)) continue;
+                // Never touch our own staging/backup/cache/quarantine dirs, even when they are empty.
+                if (name.StartsWith(".packrelay-", StringComparison.Ordinal)) continue;
                 RemoveEmptyDirs(dir);
                 try
                 {

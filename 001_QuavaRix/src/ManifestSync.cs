@@ -76,6 +76,8 @@ namespace QuavaRix
             // One line until something syncs, not one per sync tick.
             if (_loggedNothingToSync) return;
             _loggedNothingToSync = true;
+            // Nothing is attached or published: the heartbeat stops reporting a pack.
+            InstallState.ReportDetached();
             string reason = ExplainNotFound(hx.Body);
             Log.Out("[PackRelay] Nothing to sync for server '" + _config.Slug + "' — " + reason + " Running vanilla is fine; heartbeats keep working, and syncing starts by itself if a pack is attached later.");
         }

@@ -7,7 +7,7 @@ public class PackRelayConfigTests
     [Fact]
     public void Load_AppliesDefaultsClampsFallbacksAndRefusals()
     {
-        using var log = new LogCapture();
+        using var log = new Sandbox();
 
         var cfg = PackRelayConfig.Load(log.Write("min.json", "{\"slug\":\"s1\",\"token\":\"t1\"}"))!;
         Assert.Equal("https://modcloud.example", cfg.ApiUrl);
@@ -41,7 +41,7 @@ public class PackRelayConfigTests
         Assert.True(log.Has("missing required 'slug'"));
         Assert.Null(PackRelayConfig.Load(log.Write("notoken.json", "{\"slug\":\"s1\",\"token\":\"\"}")));
         Assert.True(log.Has("missing required 'token'"));
-        Assert.Null(PackRelayConfig.Load(log.Dir + "/absent.json"));
+        Assert.Null(PackRelayConfig.Load(log.Path("absent.json")));
         Assert.True(log.Has("Failed to load config"));
     }
 }
