@@ -65,6 +65,7 @@ public class ValheimPlugin : BaseUnityPlugin
 
         // Where the host writes our install state (install time, last sync).
         InstallState.StatusFilePath = Path.Combine(folder, "packrelay-status.json");
+        InstallState.LoadStatusFile();
 
         _heartbeat = new HeartbeatService(cfg);
         _heartbeat.Start();
