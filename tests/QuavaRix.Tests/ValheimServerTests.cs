@@ -55,6 +55,8 @@ public class ValheimServerTests
         using (var restarted = new Server(game, Path.Combine(game, "valheim_server"), "-players 2"))
         {
             restarted.WaitFor("Reading player counts from ZNet.");
+            // That line is printed while the beat is built, before it reaches the API stand-in.
+            SpinWait.SpinUntil(() => { lock (api.Heartbeats) return api.Heartbeats.Count > 1; }, TimeSpan.FromSeconds(60));
             Assert.StartsWith("{\"currentPlayers\":2,\"maxPlayers\":10,\"installedPackSlug\":\"coolpack\",\"installedVersion\":\"1.0\"", api.Heartbeats[1]);
         }
     }
