@@ -324,6 +324,8 @@ namespace QuavaRix
             }
 
             // Commit phase: back up strays and overwritten files, then materialize each step from the cache.
+            // Files placed where none stood have no backup, so the rollback deletes them by this list.
+            List<string> added = new List<string>();
             try
             {
                 // Created only after staging has fully succeeded, so a download or hash failure
@@ -356,6 +358,10 @@ namespace QuavaRix
                         if (!string.IsNullOrEmpty(backupDir)) Directory.CreateDirectory(backupDir);
                         File.Move(dest, backupTarget);
                     }
+                    else
+                    {
+                        added.Add(dest);
+                    }
 
                     // dest was moved aside above, so a false here leaves a gap that only the
                     // rollback fills.
@@ -369,7 +375,7 @@ namespace QuavaRix
             catch (Exception e)
             {
                 Log.Error("[DordaRio] Install: move-into-place failed: " + e.Message + ". Attempting rollback from " + backupRoot);
-                TryRollback(backupRoot, _modsRoot);
+                TryRollback(backupRoot, _modsRoot, added);
                 CleanupDir(stagingDir);
                 RecordFailure(packName + "@" + version);
                 return Outcome.Failed;
@@ -598,12 +604,14 @@ namespace QuavaRix
             }
         }
 
-        private static void TryRollback(string backupRoot, string modsRoot)
+        private static void TryRollback(string backupRoot, string modsRoot, List<string> added)
         {
-            // Move every backed-up file back over modsRoot. Best-effort — if even this fails the
-            // install is left half-applied and needs repair by hand, so it is logged loudly.
+            // Delete the files this install added, then move every backed-up file back over
+            // modsRoot. Best-effort — if even this fails the install is left half-applied and
+            // needs repair by hand, so it is logged loudly.
             try
             {
+                foreach (string path in added) if (File.Exists(path)) File.Delete(path);
                 if (!Directory.Exists(backupRoot)) return;
                 string[] files = Directory.GetFiles(backupRoot, "*", SearchOption.AllDirectories);
                 // Any exception stops the loop, and files not yet restored stay under backupRoot.

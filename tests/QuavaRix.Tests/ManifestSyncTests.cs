@@ -231,10 +231,12 @@ public class ManifestSyncTests
         Assert.True(box.Has("mypack v2.0 — installed 2 file(s), 4 B (1 from cache, 1 downloaded)"));
         Assert.Equal("a1", box.Read("server/Mods/C/c.txt"));
 
-        // 3.0 puts a file where the folder Mods/A stands: the move fails and is rolled back.
+        // 3.0 puts a file where the folder Mods/A stands: the move fails and is rolled back,
+        // Added.txt, placed before it, included.
         box.Sync(pinned + "\"3.0\"");
         Assert.True(box.Has("move-into-place failed"));
         Assert.True(box.Has("rollback completed"));
+        Assert.False(File.Exists(box.Path("server/Added.txt")));
         Assert.Equal("a1", box.Read("server/Mods/A/a.dll"));
         Assert.Equal("2.0", InstallState.Read().InstalledVersion);
     }

@@ -55,7 +55,7 @@ sealed class Sandbox : ILogSink, IDisposable
     public string Read(string relPath) => File.ReadAllText(Path(relPath));
 
     // The pack "mypack": 2.0 keeps a.dll, changes b.txt and adds c.txt with a.dll's bytes; 3.0
-    // turns the folder Mods/A into a file.
+    // adds Added.txt and turns the folder Mods/A into a file.
     public void WritePack()
     {
         Write("pack/mypack/1.0/Mods/A/a.dll", "a1");
@@ -63,6 +63,7 @@ sealed class Sandbox : ILogSink, IDisposable
         Write("pack/mypack/2.0/Mods/A/a.dll", "a1");
         Write("pack/mypack/2.0/Mods/B/b.txt", "b2");
         Write("pack/mypack/2.0/Mods/C/c.txt", "a1");
+        Write("pack/mypack/3.0/Added.txt", "n3");
         Write("pack/mypack/3.0/Mods/A", "A3");
         Write("pack/mypack/3.0/Mods/B/b.txt", "b2");
         Write("pack/mypack/3.0/Mods/C/c.txt", "a1");
