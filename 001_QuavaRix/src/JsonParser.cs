@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 
 namespace QuavaRix
@@ -65,10 +66,20 @@ namespace QuavaRix
                 if (s[i] == '\\' && i + 1 < s.Length)
                 {
                     char n = s[i + 1];
+                    int code;
                     if (n == '"') sb.Append('"');
                     else if (n == '\\') sb.Append('\\');
                     else if (n == 'n') sb.Append('\n');
+                    else if (n == 'r') sb.Append('\r');
                     else if (n == 't') sb.Append('\t');
+                    else if (n == 'b') sb.Append('\b');
+                    else if (n == 'f') sb.Append('\f');
+                    else if (n == 'u' && i + 5 < s.Length && int.TryParse(s.Substring(i + 2, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out code))
+                    {
+                        // \uXXXX is one UTF-16 unit; the four hex digits are consumed here.
+                        sb.Append((char)code);
+                        i += 4;
+                    }
                     else sb.Append(n);
                     i += 2;
                 }

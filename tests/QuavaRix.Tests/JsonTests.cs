@@ -19,6 +19,7 @@ public class JsonTests
         Assert.Empty(JsonParser.ParseObject("[1]"));
         Assert.Empty(JsonParser.ParseObject(null!));
         Assert.Equal("open", JsonParser.ParseObject("{\"s\":\"open")["s"]);
+        Assert.Equal("a\r\né", JsonParser.ParseObject("{\"s\":\"a\\r\\n\\u00e9\"}")["s"]);
     }
 
     [Fact]
