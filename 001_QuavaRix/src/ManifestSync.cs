@@ -181,13 +181,13 @@ namespace QuavaRix
             {
                 JsonTree f = filesArr[i];
                 string path = f["path"].AsString();
-                // Sizes only feed the log. Presence is judged by existence alone, so a file with
-                // the wrong size or content counts as present.
+                // Sizes only feed the log. A file counts as missing when it is absent or its sha256
+                // differs from the manifest's, so a version that only changes bytes is drift too.
                 long size = (long)f["size"].AsNumber();
                 totalBytes += size;
                 // Manifest paths use '/' and are relative to the mods root.
                 string abs = Path.Combine(_modsRoot, path.Replace('/', Path.DirectorySeparatorChar));
-                if (!File.Exists(abs)) { missing++; missingBytes += size; }
+                if (!File.Exists(abs) || !string.Equals(InstallService.ComputeSha256(abs), f["sha256"].AsString(), StringComparison.OrdinalIgnoreCase)) { missing++; missingBytes += size; }
             }
 
             // With 10 files and 3 missing the state is "drift"; with all 10 missing it is "not
@@ -226,8 +226,8 @@ namespace QuavaRix
             // installer policies (auto, pinned): pull updates from cloud + install.
             if (state != "in sync")
             {
-                // Reached only for auto or pinned, and only when some file is missing. A restart
-                // is considered only when Apply reports an install.
+                // Reached only for auto or pinned, and only when some file is missing or changed. A
+                // restart is considered only when Apply reports an install.
                 bool changed = _installer.Apply(manifest, packName, version, _config.DryRun) == InstallService.Outcome.Installed;
                 if (changed && _config.RestartAfterInstallSec > 0)
                 {

@@ -69,6 +69,14 @@ public class ManifestSyncTests
         Assert.True(box.Has("installed 2 file(s), 4 B (1 from cache, 1 downloaded)"));
         Assert.True(box.Has("cache GC freed 1 entries"));
         Assert.Equal(2, Directory.GetFiles(box.Path("work/.packrelay-cache"), "*.bin", SearchOption.AllDirectories).Length);
+
+        // 2.1 keeps 2.0's paths and changes only the bytes of b.txt: it is drift and is installed.
+        box.Write("pack/mypack/2.1/Mods/A/a.dll", "a1");
+        box.Write("pack/mypack/2.1/Mods/B/b.txt", "b3");
+        box.Api(active: "2.1");
+        box.Sync(",\"install\":true");
+        Assert.True(box.Has("mypack v2.1 - 2 files (4 B), 1 missing locally (2 B), state=drift"));
+        Assert.Equal("b3", box.Read("server/Mods/B/b.txt"));
     }
 
     [Fact]
