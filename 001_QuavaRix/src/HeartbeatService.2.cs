@@ -29,6 +29,8 @@ namespace QuavaRix
         /// Cap in chars for lastHeartbeatError, applied in Describe.
         /// </summary>
         private const int MaxErrorLength = 300;
+        // One beat at a time: a TriggerOnce call and a timer tick share the failure state.
+        private readonly object _beatLock = new object();
 
         public HeartbeatService(PackRelayConfig config)
         {
@@ -71,37 +73,40 @@ namespace QuavaRix
 
         private void SafeHeartbeat()
         {
-            try
+            lock (_beatLock)
             {
-                int current = ReadCurrentPlayerCount();
-                int max = ReadMaxPlayerCount();
-                PostHeartbeat(current, max);
+                try
+                {
+                    int current = ReadCurrentPlayerCount();
+                    int max = ReadMaxPlayerCount();
+                    PostHeartbeat(current, max);
 
-                // Logged before the reset so the message can report the length of the ended
-                // streak.
-                if (_consecutiveFailures > 0)
-                {
-                    Log.Out(string.Format("[PackRelay] Heartbeat recovered after {0} failure(s).", _consecutiveFailures));
+                    // Logged before the reset so the message can report the length of the ended
+                    // streak.
+                    if (_consecutiveFailures > 0)
+                    {
+                        Log.Out(string.Format("[PackRelay] Heartbeat recovered after {0} failure(s).", _consecutiveFailures));
+                    }
+                    _consecutiveFailures = 0;
+                    _lastError = null;
+                    _failingSince = null;
                 }
-                _consecutiveFailures = 0;
-                _lastError = null;
-                _failingSince = null;
-            }
-            catch (Exception ex)
-            {
-                // Only the first failure of a streak stamps the start time; later failures keep
-                // it.
-                if (_consecutiveFailures == 0) _failingSince = DateTime.UtcNow;
-                _consecutiveFailures++;
-                _lastError = Describe(ex);
-                // First few failures get logged so operators see them; later ones are quiet
-                // to avoid filling logs forever during a sustained outage. The concrete
-                // cause does reach the API via the heartbeat body (lastHeartbeatError).
-                if (_consecutiveFailures <= 3 || _consecutiveFailures % 10 == 0)
+                catch (Exception ex)
                 {
-                    Log.Warning(string.Format(
-                        "[PackRelay] Heartbeat failed ({0}x): {1}",
-                        _consecutiveFailures, ex.Message));
+                    // Only the first failure of a streak stamps the start time; later failures keep
+                    // it.
+                    if (_consecutiveFailures == 0) _failingSince = DateTime.UtcNow;
+                    _consecutiveFailures++;
+                    _lastError = Describe(ex);
+                    // First few failures get logged so operators see them; later ones are quiet
+                    // to avoid filling logs forever during a sustained outage. The concrete
+                    // cause does reach the API via the heartbeat body (lastHeartbeatError).
+                    if (_consecutiveFailures <= 3 || _consecutiveFailures % 10 == 0)
+                    {
+                        Log.Warning(string.Format(
+                            "[PackRelay] Heartbeat failed ({0}x): {1}",
+                            _consecutiveFailures, ex.Message));
+                    }
                 }
             }
         }

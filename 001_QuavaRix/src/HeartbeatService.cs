@@ -26,6 +26,8 @@ namespace QuavaRix
         private string _lastError;
         private DateTime? _failingSince;
         private const int MaxErrorLength = 300;
+        // One beat at a time: a TriggerOnce call and a timer tick share the failure state.
+        private readonly object _beatLock = new object();
 
         public HeartbeatService(PackRelayConfig config)
         {
@@ -64,28 +66,31 @@ namespace QuavaRix
 
         private void SafeHeartbeat()
         {
-            try {
-                var currentPlayers = ReadCurrentPlayerCount();
-                var maxPlayers = ReadMaxPlayerCount();
-                PostHeartbeat(currentPlayers, maxPlayers);
-                // The reset comes after PostHeartbeat, so the beat that succeeded still reported
-                // the previous error details.
-                if (_consecutiveFailures > 0)
-                {
-                    Log.Out("[PackRelay] Heartbeat recovered after " + _consecutiveFailures + " failure(s).");
-                    _consecutiveFailures = 0;
-                    _lastError = null;
-                    _failingSince = null;
+            lock (_beatLock)
+            {
+                try {
+                    var currentPlayers = ReadCurrentPlayerCount();
+                    var maxPlayers = ReadMaxPlayerCount();
+                    PostHeartbeat(currentPlayers, maxPlayers);
+                    // The reset comes after PostHeartbeat, so the beat that succeeded still reported
+                    // the previous error details.
+                    if (_consecutiveFailures > 0)
+                    {
+                        Log.Out("[PackRelay] Heartbeat recovered after " + _consecutiveFailures + " failure(s).");
+                        _consecutiveFailures = 0;
+                        _lastError = null;
+                        _failingSince = null;
+                    }
+                } catch (Exception ex) {
+                    // Set only on the first failure of a run, in UTC, and reported later with a
+                    // literal Z suffix.
+                    if (_consecutiveFailures == 0) _failingSince = DateTime.UtcNow;
+                    _consecutiveFailures++;
+                    _lastError = Describe(ex);
+                    // Warn loudly on the first failures, then at a low rate so a down PackRelay does not flood logs.
+                    if (_consecutiveFailures <= 3 || _consecutiveFailures % 10 == 0)
+                        Log.Warning("[PackRelay] Heartbeat failed (" + _consecutiveFailures + "x): " + ex.Message);
                 }
-            } catch (Exception ex) {
-                // Set only on the first failure of a run, in UTC, and reported later with a
-                // literal Z suffix.
-                if (_consecutiveFailures == 0) _failingSince = DateTime.UtcNow;
-                _consecutiveFailures++;
-                _lastError = Describe(ex);
-                // Warn loudly on the first failures, then at a low rate so a down PackRelay does not flood logs.
-                if (_consecutiveFailures <= 3 || _consecutiveFailures % 10 == 0)
-                    Log.Warning("[PackRelay] Heartbeat failed (" + _consecutiveFailures + "x): " + ex.Message);
             }
         }
 
