@@ -8,7 +8,7 @@ using BepInEx.Logging;
 namespace QuavaRix.Valheim;
 
 /// <summary>
-/// BepInEx entry point. Heartbeats about itself using the generic ServerCore host and syncs its
+/// BepInEx entry point. Heartbeats about itself using the generic ServerHost core and syncs its
 /// own manifest, both driven by the downloaded config.
 /// No-ops (logging why) unless this is the dedicated server process with a real config present.
 /// </summary>
@@ -23,7 +23,7 @@ public class ValheimPlugin : BaseUnityPlugin
     private const int ValheimMaxPlayers = 10;
 
     /// <summary>Where a containerized Valheim server's persistent volume mounts BepInEx.</summary>
-    private const string LloescheBepInEx = "/config/bepinex";
+    private const string ContainerBepInExRoot = "/config/bepinex";
 
     private HeartbeatService? _heartbeat;
     private ManifestSync? _sync;
@@ -40,7 +40,7 @@ public class ValheimPlugin : BaseUnityPlugin
                 Log.Out("[PackRelay] Not a dedicated server; staying idle.");
                 return;
             }
-            Start2();
+            StartServerTools();
         }
         catch (Exception ex)
         {
@@ -48,7 +48,7 @@ public class ValheimPlugin : BaseUnityPlugin
         }
     }
 
-    private void Start2()
+    private void StartServerTools()
     {
         var folder = Path.GetDirectoryName(Info.Location)!;
         // The plugin's own folder name is handed to the host as OwnModFolder, and must be set
@@ -121,7 +121,7 @@ public class ValheimPlugin : BaseUnityPlugin
         var env = Environment.GetEnvironmentVariable("PACKRELAY_PACK_ROOT");
         // An empty variable counts as unset and falls through to the mount check.
         if (!string.IsNullOrEmpty(env)) return env;
-        if (Directory.Exists(LloescheBepInEx)) return LloescheBepInEx;
+        if (Directory.Exists(ContainerBepInExRoot)) return ContainerBepInExRoot;
         return Paths.BepInExRootPath;
     }
 
