@@ -131,7 +131,7 @@ namespace QuavaRix
             string pkId = manifest["signature"]["publicKeyId"].AsString();
             string sigValue = manifest["signature"]["value"].AsString();
 
-            // Step 2: fetch the public key by id.
+            // Fetch the public key by id.
             string keyUrl = apiBase + "/api/v1/keys/" + Uri.EscapeDataString(pkId);
             string keyBody = HttpGet(keyUrl);
             JsonTree keyResp = JsonTree.Parse(keyBody);
@@ -146,7 +146,7 @@ namespace QuavaRix
                 return;
             }
 
-            // Step 3: verify signature over canonicalJson(manifest minus signature).
+            // Verify the signature over canonicalJson(manifest minus signature).
             bool verified;
             // The game and files used below come from this manifest, so they are trusted only
             // because this check runs first.
@@ -201,7 +201,7 @@ namespace QuavaRix
             Log.Out("[PackRelay] Manifest sync: " + packName + " v" + version + " - " + fileCount + " files (" + FormatBytes(totalBytes) + "), "
                       + missing + " missing locally (" + FormatBytes(missingBytes) + "), state=" + state + ", key=" + pkId + ", sig=VERIFIED");
 
-            // Step 4: log any modlets/mods that are NOT part of the attached pack.
+            // Log any modlets/mods that are NOT part of the attached pack.
             // Install is additive — attaching a vanilla pack does not clear anything
             // — so "pack is vanilla but my mods are still there" is expected and
             // worth SAYING, rather than leaving admins to assume we removed them.

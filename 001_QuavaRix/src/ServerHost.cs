@@ -73,8 +73,8 @@ namespace QuavaRix
         /// Sink is read once into a local, so a concurrent change cannot null it between the check
         /// and the call.
         /// </summary>
-        public static void Out(string message) { var d = Sink; if (d != null) d.Out(message); else Console.WriteLine(message); }
-        public static void Warning(string message) { var d = Sink; if (d != null) d.Warning(message); else Console.WriteLine(message); }
-        public static void Error(string message) { var d = Sink; if (d != null) d.Error(message); else Console.Error.WriteLine(message); }
+        public static void Out(string message) { var sink = Sink; if (sink != null) sink.Out(message); else Console.WriteLine(message); }
+        public static void Warning(string message) { var sink = Sink; if (sink != null) sink.Warning(message); else Console.WriteLine(message); }
+        public static void Error(string message) { var sink = Sink; if (sink != null) sink.Error(message); else Console.Error.WriteLine(message); }
     }
 }
