@@ -48,8 +48,8 @@ namespace QuavaRix
             public long NextEligibleAtMs;
         }
         /// <summary>
-        /// A plain Dictionary. The shown code only touches it inside Apply while _running is held,
-        /// and that keeps access single-threaded.
+        /// A plain Dictionary. Only Apply touches it, while _running is held, and that keeps access
+        /// single-threaded.
         /// </summary>
         private readonly Dictionary<string, BackoffState> _backoff = new Dictionary<string, BackoffState>();
 
@@ -386,16 +386,14 @@ namespace QuavaRix
             CleanupDir(stagingDir);
 
             // Counts every manifest entry, not just the files rewritten this time.
-            int fileCount = manifest["files"].AsArray().Count;
-            InstallState.ReportInstallSuccess(packName, version, fileCount);
+            InstallState.ReportInstallSuccess(packName, version, files.Count);
 
             // Only drop what this manifest no longer references.
             HashSet<string> keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Keys go into a case-insensitive set because manifest hashes may be either case.
-            List<JsonTree> remaining = manifest["files"].AsArray();
-            for (int gi = 0; gi < remaining.Count; gi++)
+            for (int i = 0; i < files.Count; i++)
             {
-                keep.Add(remaining[gi]["sha256"].AsString());
+                keep.Add(files[i]["sha256"].AsString());
             }
             int gcFreed;
             long gcBytes;
