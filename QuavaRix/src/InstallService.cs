@@ -75,9 +75,9 @@ namespace QuavaRix
             _workRoot = string.IsNullOrEmpty(ServerHost.WorkDir) ? modsRoot : ServerHost.WorkDir;
             BlobCache.Mode mode;
             // Case-insensitive. Null, empty or any unrecognised value selects Auto.
-            string cs = (config.CacheStrategy ?? "auto").ToLowerInvariant();
-            if (cs == "hardlink") mode = BlobCache.Mode.ForceHardLink;
-            else if (cs == "copy") mode = BlobCache.Mode.ForceCopy;
+            string strategy = (config.CacheStrategy ?? "auto").ToLowerInvariant();
+            if (strategy == "hardlink") mode = BlobCache.Mode.ForceHardLink;
+            else if (strategy == "copy") mode = BlobCache.Mode.ForceCopy;
             else mode = BlobCache.Mode.Auto;
             _cache = new BlobCache(_workRoot, modsRoot, mode);
         }

@@ -312,9 +312,9 @@ namespace QuavaRix
         public static bool IsForThisGame(JsonTree manifest, string context)
         {
             // A missing or non-string game gives null, which is refused and logged as "(none)".
-            string g = manifest["game"].Kind == JsonKind.String ? manifest["game"].AsString() : null;
-            if (g == ServerHost.Game) return true;
-            Log.Error("[PackRelay] " + context + ": the attached pack is for game '" + (g ?? "(none)")
+            string game = manifest["game"].Kind == JsonKind.String ? manifest["game"].AsString() : null;
+            if (game == ServerHost.Game) return true;
+            Log.Error("[PackRelay] " + context + ": the attached pack is for game '" + (game ?? "(none)")
                 + "', not " + ServerHost.GameDisplayName + " ('" + ServerHost.Game + "'). Refusing to install it. "
                 + "Attach a " + ServerHost.GameDisplayName + " pack to this server on modcloud.example.");
             return false;

@@ -101,8 +101,8 @@ namespace QuavaRix
                 string cacheStr;
                 if (map.TryGetValue("cacheStrategy", out cacheStr) && !string.IsNullOrEmpty(cacheStr))
                 {
-                    string n = cacheStr.ToLowerInvariant();
-                    if (n == "auto" || n == "hardlink" || n == "copy") cfg.CacheStrategy = n;
+                    string normalized = cacheStr.ToLowerInvariant();
+                    if (normalized == "auto" || normalized == "hardlink" || normalized == "copy") cfg.CacheStrategy = normalized;
                     else Log.Warning("[PackRelay] Unknown cacheStrategy '" + cacheStr + "', falling back to 'auto'. Expected one of: auto, hardlink, copy.");
                 }
                 // pinned without a version is operator error; fall back to "manual" so
